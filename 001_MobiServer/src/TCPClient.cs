@@ -986,7 +986,7 @@ namespace MobiServer
             // TCPClient
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Inherit;
             this.Controls.Add(this.groupBoxClient);
             this.Name = "TCPClient";
             this.Size = new System.Drawing.Size(330, 143);

@@ -486,7 +486,7 @@ namespace MultiCamClient
                         captureThread.Start();
                     }
                 }
-                else if (e.ConnectState == ClientConnectStates.CONNECT)
+                else if (e.ConnectState == ClientConnectStates.Connect)
                 {
                     // threadWriting is raised around WriteSocket so the client control treats this
                     // as a write from the caller's thread. The same bracket is used in
@@ -497,7 +497,7 @@ namespace MultiCamClient
                     this.clientControl.WriteSocket(new string[] { "id", numericUpDownMultiCamID.Value.ToString() });
                     this.clientControl.threadWriting = false;
                 }
-                else if (e.ConnectState == ClientConnectStates.DISCONNECT)
+                else if (e.ConnectState == ClientConnectStates.Disconnect)
                 {
                 }
             }
@@ -1004,7 +1004,7 @@ namespace MultiCamClient
 
         public void PrintError(string m, params object[] args)
         {
-            MessageEventArgs e = new MessageEventArgs(string.Format(m, args), States.ERROR);
+            MessageEventArgs e = new MessageEventArgs(string.Format(m, args), States.Error);
             if (this.messageHandlerDelegate != null) this.messageHandlerDelegate(this, e);
         }
 
@@ -1016,7 +1016,7 @@ namespace MultiCamClient
 
         public void PrintDebug(string m, params object[] args)
         {
-            MessageEventArgs e = new MessageEventArgs(string.Format(m, args), States.DEBUG);
+            MessageEventArgs e = new MessageEventArgs(string.Format(m, args), States.Debug);
             if (this.messageHandlerDelegate != null) this.messageHandlerDelegate(this, e);
         }
 
