@@ -29,7 +29,7 @@ namespace MultiCamClient
             Still
         }
 
-        private const string CAPTURE_DIRECTORY = @"\capture";
+        private const string CAPTURE_DIRECTORY = "capture";
 
         private const string DUMMY_FILE = @"dummy.jpg";
 
@@ -126,7 +126,7 @@ namespace MultiCamClient
             LoadSetting();
 
             //個々のアプリケーション毎の動作可能なカレントフォルダの設定
-            captureDirectory = Application.StartupPath + CAPTURE_DIRECTORY;
+            captureDirectory = Path.Combine(Application.StartupPath, CAPTURE_DIRECTORY);
 
             //イベントハンドラの初期化
             messageHandler += new MessageHandler(this.messageControl.OnMessageEvent);
@@ -688,9 +688,7 @@ namespace MultiCamClient
             // Called from the UI thread, so Invoke runs CaptureStillImage synchronously before the
             // save.
             this.Invoke(new System.EventHandler(CaptureStillImage));
-            // Saves whatever the picture box currently holds. That image is only replaced when
-            // "show captured image" is checked.
-            SaveStillImage((Bitmap)AddExif(this.pictureBoxCapture.Image));
+            SaveStillImage((Bitmap)AddExif(capturedBitmap));
             captureState = CaptureStates.Default;
             ChangeGuiState();
             // Releases a CaptureWorker that may be waiting on the same flag.
@@ -752,7 +750,7 @@ namespace MultiCamClient
                     capturedBitmap = dsCapture1.Capture();
                     //プレビューウインドウに画像を表示
                     if (checkBoxCaptureImageVisible.Checked)
-                        pictureBoxCapture.Image = new Bitmap(capturedBitmap);
+                        pictureBoxCapture.Image = capturedBitmap.Clone(new Rectangle(0, 0, capturedBitmap.Width, capturedBitmap.Height), capturedBitmap.PixelFormat);
                 }
                 catch (Exception)
                 {
@@ -770,8 +768,8 @@ namespace MultiCamClient
             System.DateTime d = System.DateTime.Now;
             // Names follow yyyyMMddHHmmss_ID.jpg. Two saves in the same second with the same ID
             // write to the same file.
-            string fileName = captureDirectory + string.Format(@"\{0:0000}{1:00}{2:00}{3:00}{4:00}{5:00}_{6}.jpg",
-                d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, numericUpDownMultiCamID.Value);
+            string fileName = Path.Combine(captureDirectory, string.Format(@"{0:0000}{1:00}{2:00}{3:00}{4:00}{5:00}_{6}.jpg",
+                d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, numericUpDownMultiCamID.Value));
 
             //フォルダを作成
             if (!System.IO.Directory.Exists(captureDirectory))
