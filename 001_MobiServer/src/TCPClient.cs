@@ -86,9 +86,6 @@ namespace MobiServer
 			LoadSetting();
 			readHandlerHolder = new Hashtable();
 			InitDelimiter();
-
-			if (checkBoxAutoStart.Checked)
-				ConnectServer();
 		}
 
 		#region ボタンイベント
@@ -740,6 +737,12 @@ namespace MobiServer
 			DELIMITER_BINARY = Regex.Unescape(textBoxBinary.Text);
 		}
 
+		private void TCPClient_Load(object sender, System.EventArgs e)
+		{
+			if (checkBoxAutoStart.Checked)
+				ConnectServer();
+		}
+
 		private void buttonClientConnect_Click(object sender, System.EventArgs e)
 		{
 			ConnectServer();
@@ -990,6 +993,7 @@ namespace MobiServer
             this.Controls.Add(this.groupBoxClient);
             this.Name = "TCPClient";
             this.Size = new System.Drawing.Size(330, 143);
+            this.Load += new System.EventHandler(this.TCPClient_Load);
             this.groupBoxClient.ResumeLayout(false);
             this.groupBoxClient.PerformLayout();
             this.groupBoxBinary.ResumeLayout(false);
