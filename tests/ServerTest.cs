@@ -82,14 +82,20 @@ namespace MultiCamClient.Tests
         {
             MainForm form = OpenForm();
             Find<NumericUpDown>(form, "numericUpDownMultiCamID").Value = multiCamId;
-            Find<TextBox>(form, "textBoxIP").Text = "127.0.0.1";
-            Find<NumericUpDown>(form, "numericUpDownPort").Value = Port;
             Find<TCPClient>(form, "clientControl").AddReadHandler(delegate(object sender, ClientEventArgs e)
             {
                 lock (received) { if (e.Args != null || e.Bytes != null) received.Add(e); }
             });
-            Find<Button>(form, "buttonClientConnect").PerformClick();
+            ClickConnect(form, Port);
             return form;
+        }
+
+        /// <summary> Types 127.0.0.1 and the port into the client box and clicks 接続. </summary>
+        private static void ClickConnect(MainForm form, int port)
+        {
+            Find<TextBox>(form, "textBoxIP").Text = "127.0.0.1";
+            Find<NumericUpDown>(form, "numericUpDownPort").Value = port;
+            Find<Button>(form, "buttonClientConnect").PerformClick();
         }
 
         private int ReceivedCount()
@@ -115,14 +121,11 @@ namespace MultiCamClient.Tests
             listener.Stop();
             using (MainForm form = OpenForm())
             {
-                Find<TextBox>(form, "textBoxIP").Text = "127.0.0.1";
-                Find<NumericUpDown>(form, "numericUpDownPort").Value = port;
-                Find<Button>(form, "buttonClientConnect").PerformClick();
+                ClickConnect(form, port);
 
                 StringAssert.Contains("サーバーの接続に失敗しました．", Log(form));
                 Assert.IsTrue(Find<Button>(form, "buttonClientConnect").Enabled);
             }
-            listener.Start();
         }
 
         [Test]
