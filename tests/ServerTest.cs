@@ -143,6 +143,25 @@ namespace MultiCamClient.Tests
         }
 
         [Test]
+        public void ServerClosingUpdatesTheFormOnTheUiThread()
+        {
+            using (MainForm form = OpenConnectedForm(1))
+            {
+                AcceptAndReadLine();
+                Button connect = Find<Button>(form, "buttonClientConnect");
+                List<Thread> changedOn = new List<Thread>();
+                connect.EnabledChanged += delegate { changedOn.Add(Thread.CurrentThread); };
+                Find<TextBox>(form, "textBoxMessage").TextChanged += delegate { changedOn.Add(Thread.CurrentThread); };
+
+                station.Close();
+
+                Assert.IsTrue(WaitFor(() => connect.Enabled && Log(form).Contains("サーバから切断しました．")));
+                Assert.GreaterOrEqual(changedOn.Count, 2);
+                foreach (Thread thread in changedOn) Assert.AreSame(Thread.CurrentThread, thread);
+            }
+        }
+
+        [Test]
         public void CaptureCommandSendsTheStillBack()
         {
             using (MainForm form = OpenConnectedForm(2))
@@ -179,12 +198,13 @@ namespace MultiCamClient.Tests
                 AcceptAndReadLine();
                 Send("abc,1");
                 Thread.Sleep(300);
-                Send("23\r\nx,4\r\ny,5\r\n");
+                Send("23\r\nx,4\r\ny,5\r\n{z}\r\n");
 
-                Assert.IsTrue(WaitFor(() => ReceivedCount() == 3));
+                Assert.IsTrue(WaitFor(() => ReceivedCount() == 4));
                 CollectionAssert.AreEqual(new string[] { "abc", "123" }, received[0].Args);
                 CollectionAssert.AreEqual(new string[] { "x", "4" }, received[1].Args);
                 CollectionAssert.AreEqual(new string[] { "y", "5" }, received[2].Args);
+                CollectionAssert.AreEqual(new string[] { "{z}" }, received[3].Args);
             }
         }
 
@@ -200,10 +220,24 @@ namespace MultiCamClient.Tests
                 server.Write(new byte[] { 1, 2, 0, 13, 255 }, 0, 5);
                 Thread.Sleep(300);
                 Send("z,9\r\n");
+                Thread.Sleep(300);
+                // The header, its bytes and the next line in one write.
+                List<byte> oneWrite = new List<byte>(Encoding.ASCII.GetBytes("----qwertyqwertyqwerty------,3\r\n"));
+                oneWrite.AddRange(new byte[] { 200, 13, 10 });
+                oneWrite.AddRange(Encoding.ASCII.GetBytes("w,8\r\n"));
+                server.Write(oneWrite.ToArray(), 0, oneWrite.Count);
+                Thread.Sleep(300);
+                // A header split inside its length.
+                Send("----qwertyqwertyqwerty------,1");
+                Thread.Sleep(300);
+                Send("0\r\n0123456789");
 
-                Assert.IsTrue(WaitFor(() => ReceivedCount() == 2));
+                Assert.IsTrue(WaitFor(() => ReceivedCount() == 5));
                 CollectionAssert.AreEqual(new byte[] { 1, 2, 0, 13, 255 }, received[0].Bytes);
                 CollectionAssert.AreEqual(new string[] { "z", "9" }, received[1].Args);
+                CollectionAssert.AreEqual(new byte[] { 200, 13, 10 }, received[2].Bytes);
+                CollectionAssert.AreEqual(new string[] { "w", "8" }, received[3].Args);
+                CollectionAssert.AreEqual(Encoding.ASCII.GetBytes("0123456789"), received[4].Bytes);
             }
         }
 

@@ -20,6 +20,12 @@ namespace MobiServer
 		/// </summary>
 		public void OnMessageEvent(object sender, MessageEventArgs e)
 		{
+			// 別スレッドからの書き込みは，画面があるうちは UI スレッドに渡す
+			if (this.IsHandleCreated && this.InvokeRequired)
+			{
+				this.BeginInvoke(new MessageHandler(this.OnMessageEvent), sender, e);
+				return;
+			}
 			string line = e.Message;
 			if (e.State == States.Error)
 				line = "[Error] " + line;

@@ -171,6 +171,8 @@ namespace MobiServer
 			}
 			catch (SocketException)
 			{
+				client.Close();
+				client = null;
 			}
 			catch (Exception e)
 			{
@@ -260,6 +262,17 @@ namespace MobiServer
 						Array.Copy(rbuffer, 0, rdata, 0, size);
 						message += Encoding.ASCII.GetString(rdata);
 					    Parse(ref message, DELIMITER_LINE);
+						// 見出しと同じ読み込みで届いたバイナリは message の末尾に残るので，
+						// 受信したバイト列から取り出して渡す
+						while (binaryMode == BinaryModes.On && message != "")
+						{
+							int length = Math.Min(message.Length, binaryLength - binaryPosition);
+							rdata = new byte[length];
+							Array.Copy(rbuffer, size - message.Length, rdata, 0, length);
+							message = message.Substring(length);
+							ParseBytes(rdata);
+							Parse(ref message, DELIMITER_LINE);
+						}
 					}
 				}
 			}
@@ -287,9 +300,13 @@ namespace MobiServer
 				if (client != null) client.Close();
 
 				PrintDebug("サーバから切断しました．");
-				this.buttonClientDisconnect.Enabled = false;
-				this.buttonClientConnect.Enabled = true;
-				this.ChangeGUIEnabled(true);
+				// 部品は UI スレッドで戻す．利用者の切断では DisconnectServer が戻している
+				if (!threadClosing) this.BeginInvoke(new MethodInvoker(delegate
+				{
+					this.buttonClientDisconnect.Enabled = false;
+					this.buttonClientConnect.Enabled = true;
+					this.ChangeGUIEnabled(true);
+				}));
 			}
 		}
 
@@ -340,7 +357,7 @@ namespace MobiServer
 			for (int i = 0; i < messages.Length; i++)
 			{
 				#region バイナリモード
-				if (checkBoxBinary.Checked && binaryMode == BinaryModes.Off)
+				if (checkBoxBinary.Checked && binaryMode == BinaryModes.Off && i < messages.Length - 1)
 				{
 					#region　バイナリモード切り替え
 					string[] args = Split(messages[i]);
@@ -363,7 +380,7 @@ namespace MobiServer
 
 				if (i < messages.Length - 1)
 				{
-					PrintDebug(messages[i]);
+					PrintDebug("{0}", messages[i]);
 					CreateReadEvent(messages[i]);
 				}
 				else
@@ -372,7 +389,7 @@ namespace MobiServer
 					{
 						if (messages[i] != "")
 						{
-							PrintDebug(messages[i]);
+							PrintDebug("{0}", messages[i]);
 							CreateReadEvent(messages[i]);
 						}
 						line = "";
@@ -884,7 +901,7 @@ namespace MobiServer
             // 
             this.numericUpDownPort.Location = new System.Drawing.Point(102, 48);
             this.numericUpDownPort.Maximum = new decimal(new int[] {
-            65536,
+            65535,
             0,
             0,
             0});
