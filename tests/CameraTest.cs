@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -65,6 +66,41 @@ namespace MultiCamClient.Tests
             {
                 Assert.IsTrue(Find<CheckBox>(form, "checkBoxAutoStart").Checked);
                 StringAssert.Contains("カメラを初期化しました．", Log(form));
+                Assert.IsFalse(Find<Button>(form, "buttonCameraOpen").Enabled);
+                Assert.IsTrue(Find<Button>(form, "buttonCameraClose").Enabled);
+                StringAssert.StartsWith("HDD空き容量: ", Find<StatusStrip>(form, "statusStrip1").Items["toolStripStatusLabel1"].Text);
+            }
+        }
+
+        [Test]
+        public void StillWithNoCameraSavesNothing()
+        {
+            using (MainForm form = OpenForm())
+            {
+                Button capture = Find<Button>(form, "buttonCaptureStill");
+
+                capture.PerformClick();
+
+                StringAssert.Contains("カメラは開いていません．", Log(form));
+                Assert.IsFalse(Directory.Exists(CaptureDirectory));
+                Assert.IsTrue(capture.Enabled);
+            }
+        }
+
+        [Test]
+        public void RepeatedCapturesKeepTheirMemory()
+        {
+            using (Panel panel = new Panel())
+            {
+                DSCapture camera = new DSCapture(panel, 0);
+                camera.Capture();
+                long before = Process.GetCurrentProcess().WorkingSet64;
+                for (int i = 0; i < 100; i++) camera.Capture();
+                long grown = Process.GetCurrentProcess().WorkingSet64 - before;
+                camera.CloseInterfaces();
+
+                // 100 frames of 640x480 at 24 bits are 92 MB.
+                Assert.Less(grown, 30000000);
             }
         }
     }

@@ -191,6 +191,24 @@ namespace MultiCamClient.Tests
         }
 
         [Test]
+        public void CaptureCommandWithNoCameraFreesTheButtonsOnTheUiThread()
+        {
+            using (MainForm form = OpenConnectedForm(2))
+            {
+                AcceptAndReadLine();
+                Button capture = Find<Button>(form, "buttonCaptureStill");
+                List<Thread> changedOn = new List<Thread>();
+                capture.EnabledChanged += delegate { changedOn.Add(Thread.CurrentThread); };
+
+                Send("capture," + System.DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture) + "\r\n");
+
+                Assert.IsTrue(WaitFor(() => changedOn.Count == 2 && capture.Enabled), "the buttons stay disabled");
+                StringAssert.Contains("カメラは開いていません．", Log(form));
+                CollectionAssert.AreEqual(new Thread[] { Thread.CurrentThread, Thread.CurrentThread }, changedOn);
+            }
+        }
+
+        [Test]
         public void LinesAreSplitAndJoinedIntoEvents()
         {
             using (MainForm form = OpenConnectedForm(1))

@@ -51,6 +51,10 @@ namespace MultiCamClient
         private const int IMAGE_WIDTH = 640;
         private const int IMAGE_HEIGHT = 480;
         private const int IMAGE_BITCOUNT = 24;
+        /// <summary>
+        /// BitmapInfoHeader.Compression of uncompressed RGB frames, the only ones Capture reads.
+        /// </summary>
+        private const int BI_RGB = 0;
 
         private DirectShowLib.ICaptureGraphBuilder2 captureGraphBuilder = null;
         private DirectShowLib.ISampleGrabber sampleGrabber = null;
@@ -75,7 +79,10 @@ namespace MultiCamClient
         private DirectShowLib.IMediaControl mediaControl = null;
         private DirectShowLib.AMMediaType mediaType = null;
         private Bitmap bitmap = null;
+        /// <summary> The memory under bitmap, freed when the next capture replaces it. </summary>
+        private IntPtr bitmapBuffer = IntPtr.Zero;
         private Thread propertyThread = null;
+        private IntPtr propertyOwner = IntPtr.Zero;
 
         private int videoNum = 0;
         private string errorMessage = "";
@@ -111,6 +118,8 @@ namespace MultiCamClient
                 if (!this.SetupGraph())
                 {
                     this.active = false;
+                    // Raised, as above, so the catch below shows what failed.
+                    throw new Exception(this.errorMessage);
                 }
                 else
                 {
@@ -264,10 +273,12 @@ namespace MultiCamClient
                 {
                     try
                     {
+                        // The media type of the capability looked at before is freed first.
+                        if (this.mediaType != null) DirectShowLib.DsUtils.FreeAMMediaType(this.mediaType);
                         this.mediaType = new DirectShowLib.AMMediaType();
                         streamConfig.GetStreamCaps(i, out this.mediaType, pCapNeg);
                         v = (DirectShowLib.VideoInfoHeader)Marshal.PtrToStructure(this.mediaType.formatPtr, typeof(DirectShowLib.VideoInfoHeader));
-                        if ((v.BmiHeader.Width == IMAGE_WIDTH) && (v.BmiHeader.Height == IMAGE_HEIGHT) && (v.BmiHeader.BitCount == IMAGE_BITCOUNT))
+                        if ((v.BmiHeader.Width == IMAGE_WIDTH) && (v.BmiHeader.Height == IMAGE_HEIGHT) && (v.BmiHeader.BitCount == IMAGE_BITCOUNT) && (v.BmiHeader.Compression == BI_RGB))
                         {
                             break;
                         }
@@ -276,6 +287,11 @@ namespace MultiCamClient
                     {
                     }
                 }
+
+                // Capture reads frames as uncompressed 24-bit pixels, so a camera whose last
+                // capability looked at is not such a format is refused rather than set to it.
+                if ((v == null) || (v.BmiHeader.BitCount != IMAGE_BITCOUNT) || (v.BmiHeader.Compression != BI_RGB))
+                    throw new NotSupportedException("カメラに24ビット非圧縮の形式がありません．");
 
                 hr = streamConfig.SetFormat(this.mediaType);
                 DirectShowLib.DsError.ThrowExceptionForHR(hr);
@@ -291,9 +307,10 @@ namespace MultiCamClient
             }
             finally
             {
-                // Runs even if a call above throws, so the scratch buffer and the pin reference
-                // are released in every case.
+                // Runs even if a call above throws, so the scratch buffer, the pin enumerator
+                // and the pin reference are released in every case.
                 Marshal.FreeCoTaskMem(pCapNeg);
+                if (enumPins != null) Marshal.ReleaseComObject(enumPins);
                 if ((pins != null) && (pins[0] != null))
                 {
                     Marshal.ReleaseComObject(pins[0]);
@@ -450,7 +467,8 @@ namespace MultiCamClient
         public Bitmap Capture()
         {
             // Copies the most recent buffered frame into a Bitmap. If it fails, it shows the error
-            // and returns the previous bitmap, which may be null.
+            // and returns the previous bitmap, which may be null. A new bitmap replaces the
+            // previous one, which is disposed.
             int hr;
             IntPtr intPtrBuffer = IntPtr.Zero;
             int iBufferSize = 0;
@@ -467,11 +485,15 @@ namespace MultiCamClient
                 DirectShowLib.DsError.ThrowExceptionForHR(hr);
 
                 // This Bitmap constructor uses the given memory as its pixel data and does not
-                // copy it.
+                // copy it, so the memory is kept until the bitmap is replaced.
+                Bitmap previousBitmap = this.bitmap;
                 this.bitmap = new Bitmap(this.videoWidth, this.videoHeight, this.stride, PixelFormat.Format24bppRgb, intPtrBuffer);
                 // DIB frames are stored bottom row first. Rotating 180° and then flipping
                 // horizontally amounts to a vertical flip, which puts the image upright.
                 this.bitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
+                if (previousBitmap != null) previousBitmap.Dispose();
+                Marshal.FreeCoTaskMem(this.bitmapBuffer);
+                this.bitmapBuffer = intPtrBuffer;
 
             }
             catch (Exception e)
@@ -525,8 +547,11 @@ namespace MultiCamClient
                 propertyThread.Join();
             }
             // The property frame is modal, so it runs on its own thread to keep the caller
-            // responsive.
+            // responsive. An OLE dialog needs a single-threaded apartment, and the owner's
+            // handle is read here, on the thread that made the panel.
+            propertyOwner = this.previewPanel.Handle;
             propertyThread = new System.Threading.Thread(this.ShowDetailPropertyWorker);
+            propertyThread.SetApartmentState(ApartmentState.STA);
             propertyThread.Start();
         }
 
@@ -552,8 +577,14 @@ namespace MultiCamClient
                     filterUnknown = this.specifyPropertyPages;
                     // The dialog opens at 30,30, is owned by the preview panel, and has no
                     // caption. It shows every page the filter reports.
-                    hr = OleCreatePropertyFrame(this.previewPanel.Handle, 30, 30, null, 1, ref filterUnknown, dsCAUUID.cElems, dsCAUUID.pElems, 0, 0, IntPtr.Zero);
+                    hr = OleCreatePropertyFrame(this.propertyOwner, 30, 30, null, 1, ref filterUnknown, dsCAUUID.cElems, dsCAUUID.pElems, 0, 0, IntPtr.Zero);
                     DirectShowLib.DsError.ThrowExceptionForHR(hr);
+                }
+                catch (Exception e)
+                {
+                    // Nothing above this thread catches an error, which would end the program, so
+                    // it is shown here. An abort from CloseInterfaces passes on.
+                    if (!(e is ThreadAbortException)) MessageBox.Show(e.ToString());
                 }
                 finally
                 {

@@ -115,8 +115,8 @@ namespace MultiCamClient
         public MainForm()
         {
 
-            // Lets CaptureWorker, which runs on its own thread, call ChangeGuiState and read
-            // controls directly without Invoke.
+            // Leaves cross-thread control access unchecked. CaptureWorker, which runs on its own
+            // thread, changes the controls through Invoke.
             Control.CheckForIllegalCrossThreadCalls = false;
 
             //Windowsフォーム デザイナでサポートするのに必要です。
@@ -452,14 +452,14 @@ namespace MultiCamClient
 
         private void MainForm_Load(object sender, EventArgs e)
         {
+            // Set before auto-open, so SetStatusLabel ignores only calls made during construction
+            // and the open button's free-space check is shown.
+            initialized = true;
             //自動起動の設定があればカメラを開く
             if (checkBoxAutoStart.Checked)
             {
-                OpenCamera();
+                buttonCameraOpen_Click(this, EventArgs.Empty);
             }
-            // Set only after auto-open, so SetStatusLabel ignores calls made during construction
-            // and Load.
-            initialized = true;
         }
         #endregion
 
@@ -688,7 +688,7 @@ namespace MultiCamClient
             // Called from the UI thread, so Invoke runs CaptureStillImage synchronously before the
             // save.
             this.Invoke(new System.EventHandler(CaptureStillImage));
-            SaveStillImage((Bitmap)AddExif(capturedBitmap));
+            if (capturedBitmap != null) SaveStillImage((Bitmap)AddExif(capturedBitmap));
             captureState = CaptureStates.Default;
             ChangeGuiState();
             // Releases a CaptureWorker that may be waiting on the same flag.
@@ -700,14 +700,13 @@ namespace MultiCamClient
             try
             {
                 captureState = CaptureStates.Disabled;
-                ChangeGuiState();
+                this.Invoke(new MethodInvoker(ChangeGuiState));
                 captureCompleted = false;
                 // Polls every 100 ms, so the still is taken up to about 100 ms after captureTime.
                 // A time already in the past captures at once.
                 while (DateTime.Now < captureTime)
                 {
                     Thread.Sleep(100);
-                    System.Windows.Forms.Application.DoEvents();
                 }
                 // Invoke runs the grab on the UI thread, which owns the DirectShow graph. The
                 // worker thread blocks until it returns.
@@ -717,32 +716,42 @@ namespace MultiCamClient
                 while (!captureCompleted)
                 {
                     Thread.Sleep(100);
-                    System.Windows.Forms.Application.DoEvents();
                 }
-                // ImageConverter encodes the whole image, not raw pixels, so the length sent is
-                // the encoded size.
-                byte[] imageBytes = ImageToByteArray(capturedBitmap);
-                //送信用画像配列を送信
-                clientControl.threadWriting = true;
-                // The header carries the binary delimiter and the byte count, so the server knows
-                // exactly how many raw bytes follow in the next write.
-                clientControl.WriteSocket(new string[] { 
-                        clientControl.DELIMITER_BINARY, imageBytes.Length.ToString() });
-                PrintDebug(clientControl.DELIMITER_BINARY + "," + imageBytes.Length.ToString());
-                clientControl.WriteSocket(imageBytes);
-                clientControl.threadWriting = false;
+                // With no camera open there is no still, and nothing is sent.
+                if (capturedBitmap != null)
+                {
+                    // ImageConverter encodes the whole image, not raw pixels, so the length sent is
+                    // the encoded size.
+                    byte[] imageBytes = ImageToByteArray(capturedBitmap);
+                    //送信用画像配列を送信
+                    clientControl.threadWriting = true;
+                    // The header carries the binary delimiter and the byte count, so the server knows
+                    // exactly how many raw bytes follow in the next write.
+                    clientControl.WriteSocket(new string[] { 
+                            clientControl.DELIMITER_BINARY, imageBytes.Length.ToString() });
+                    PrintDebug(clientControl.DELIMITER_BINARY + "," + imageBytes.Length.ToString());
+                    clientControl.WriteSocket(imageBytes);
+                    clientControl.threadWriting = false;
+                }
                 captureState = CaptureStates.Default;
-                ChangeGuiState();
+                this.Invoke(new MethodInvoker(ChangeGuiState));
             }
             catch (Exception ex)
             {
                 PrintError(ex.StackTrace);
+                // After a failure, such as a failed write, the buttons and the write flag are
+                // restored, unless the form has closed meanwhile.
+                clientControl.threadWriting = false;
+                captureState = CaptureStates.Default;
+                if (this.IsHandleCreated) this.Invoke(new MethodInvoker(ChangeGuiState));
             }
         }
 
         private Bitmap capturedBitmap = null;
         private void CaptureStillImage(System.Object sender, System.EventArgs e)
         {
+            // Cleared first, so a still taken earlier is never saved or sent as this one.
+            capturedBitmap = null;
             if (dsCapture1 != null)
             {
                 try
@@ -750,7 +759,11 @@ namespace MultiCamClient
                     capturedBitmap = dsCapture1.Capture();
                     //プレビューウインドウに画像を表示
                     if (checkBoxCaptureImageVisible.Checked)
+                    {
+                        Image shownImage = pictureBoxCapture.Image;
                         pictureBoxCapture.Image = capturedBitmap.Clone(new Rectangle(0, 0, capturedBitmap.Width, capturedBitmap.Height), capturedBitmap.PixelFormat);
+                        if (shownImage != null) shownImage.Dispose();
+                    }
                 }
                 catch (Exception)
                 {
@@ -758,8 +771,12 @@ namespace MultiCamClient
                     // afterwards so a waiting worker is released.
                     Close();
                 }
-                captureCompleted = true;
             }
+            else
+            {
+                PrintError("カメラは開いていません．");
+            }
+            captureCompleted = true;
         }
 
         private void SaveStillImage(System.Drawing.Bitmap bitmap)
@@ -827,6 +844,7 @@ namespace MultiCamClient
             p.StartInfo.Arguments = progArg;
             //探検を起動
             p.Start();
+            p.Dispose();
         }
 
         private Image AddExif(Image image)

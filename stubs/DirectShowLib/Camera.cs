@@ -155,10 +155,16 @@ namespace DirectShowLib
         }
     }
 
-    internal class PinEnumerator : IEnumPins
+    /// <summary> A COM object, as DSCapture releases it with Marshal.ReleaseComObject. </summary>
+    internal class PinEnumerator : StandInComObject, IEnumPins
     {
         private IPin[] pins;
         private int position = 0;
+
+        static PinEnumerator()
+        {
+            ExtensibleClassFactory.RegisterObjectCreationCallback(StandInCom.CreateUnknown);
+        }
 
         public PinEnumerator(params IPin[] pins)
         {

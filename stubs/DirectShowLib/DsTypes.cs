@@ -51,6 +51,8 @@ namespace DirectShowLib
         public int Width;
         public int Height;
         public short BitCount;
+        /// <summary> 0 (BI_RGB) for uncompressed RGB, as every format of the stand-in camera. </summary>
+        public int Compression;
     }
 
     [StructLayout(LayoutKind.Sequential)]
