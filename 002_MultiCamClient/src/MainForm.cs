@@ -477,11 +477,14 @@ namespace MultiCamClient
                     // command that merely contains the word also triggers a capture.
                     if (Regex.Match(e.Args[0], "capture", RegexOptions.IgnoreCase).Success)
                     {
+                        // A worker started by an earlier command is waited for first, as the
+                        // workers share captureTime, captureCompleted and the still.
+                        if (captureThread != null) captureThread.Join();
                         // Args[1] must parse as a DateTime. A bad value throws, and the catch
                         // below only reports it, so no capture starts.
                         captureTime = DateTime.Parse(e.Args[1]);
                         // The wait for the scheduled time runs on a separate thread so this read
-                        // handler returns at once and the socket keeps being read.
+                        // handler returns without it and the socket keeps being read.
                         captureThread = new Thread(new ThreadStart(CaptureWorker));
                         captureThread.Start();
                     }
