@@ -623,7 +623,7 @@ namespace MultiCamClient
             // Three bands: above 1,000,000,000 bytes it shows GB in black; below FILE_SPACE_MIN it
             // sets fileFulled; anything between shows MB in red. For example, 500,000,000 bytes
             // shows "500.0M bytes".
-            if (freeSpace > (long)1000000000)
+            if (freeSpace > 1000000000)
             {
                 toolStripStatusLabel1.ForeColor = Color.Black;
                 SetStatusLabel("HDD空き容量: {0:0.0}G bytes", freeSpace / 1000000000.0);
@@ -647,7 +647,7 @@ namespace MultiCamClient
             }
             else
             {
-                if (freeSpace > (long)1000000)
+                if (freeSpace > 1000000)
                 {
                     toolStripStatusLabel1.ForeColor = Color.Red;
                     SetStatusLabel("HDD空き容量: {0:0.0}M bytes", freeSpace / 1000000.0);
