@@ -149,7 +149,6 @@ namespace MultiCamClient
         {
             // Returns null when no device exists or num is past the end of the list.
             DirectShowLib.DsDevice[] devs = DirectShowLib.DsDevice.GetDevicesOfCat(category);
-            DirectShowLib.DsDevice dev = null;
 
             if (devs.Length < 1)
             {
@@ -159,10 +158,7 @@ namespace MultiCamClient
             if (num >= devs.Length)
                 return null;
 
-            dev = null;
-            dev = devs[num];
-
-            return dev;
+            return devs[num];
         }
 
         /// <summary>

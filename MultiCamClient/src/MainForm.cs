@@ -519,7 +519,6 @@ namespace MultiCamClient
             //画像のピクセルデータをバイト配列に抽出
             BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-            int stride = bitmapData.Stride / bitmapData.Width;
             IntPtr buffer = bitmapData.Scan0;
             System.Runtime.InteropServices.Marshal.Copy(buffer, imageBytes, 0, imageBytes.Length);
             bitmap.UnlockBits(bitmapData);
